@@ -49,7 +49,7 @@ class Program
         }
     
         // 1. HTTP ile RAR dosyasını indir
-        string url = "https://updates.example/version.rar";
+        string url = Environment.GetEnvironmentVariable("UPDATE_URL") ?? "https://updates.example/version.rar";
         string downloadPath = Path.Combine(Environment.CurrentDirectory, "version.rar");
         string extractPath = Path.Combine(Environment.CurrentDirectory, "extracted");
 
