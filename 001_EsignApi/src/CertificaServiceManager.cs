@@ -218,7 +218,7 @@ public class CertificaServiceManager : IDisposable
             // A timestamp request turns the signature into an EST type; otherwise it stays BES.
             var type = isZamane ? ESignatureType.TYPE_EST : ESignatureType.TYPE_BES;
             if (isZamane)
-                signParams[EParameters.P_TSS_INFO] = new TSSettings("http://zd.e-guven.com/tsa",
+                signParams[EParameters.P_TSS_INFO] = new TSSettings(Environment.GetEnvironmentVariable("ZAMANE_URL") ?? "http://zd.e-guven.com/tsa",
                                                                      zamaneUser, zamanePassword, DigestAlg.SHA256);
 
             var signerCert = signingCert.Cert;
