@@ -17,6 +17,7 @@ using Org.BouncyCastle.Tsp;
 public class EsignApiTests : IDisposable
 {
     const string Pin = "1234";
+    readonly string reader;
     readonly X509Certificate2 cert;
     readonly WebApplicationFactory<Program> factory = new();
     readonly HttpClient client;
@@ -25,15 +26,21 @@ public class EsignApiTests : IDisposable
     public EsignApiTests()
     {
         var cardDir = Directory.CreateTempSubdirectory().FullName;
-        var reader = Directory.CreateDirectory(Path.Combine(cardDir, "okuyucu1")).FullName;
-        using var rsa = RSA.Create(2048);
-        var request = new CertificateRequest("CN=Ayse Yilmaz, SERIALNUMBER=12345678901, C=TR", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        cert = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
-        File.WriteAllText(Path.Combine(reader, "imza.crt"), cert.ExportCertificatePem());
-        File.WriteAllText(Path.Combine(reader, "imza.key"), rsa.ExportEncryptedPkcs8PrivateKeyPem(Pin,
-            new PbeParameters(PbeEncryptionAlgorithm.Aes256Cbc, HashAlgorithmName.SHA256, 2048)));
+        reader = Directory.CreateDirectory(Path.Combine(cardDir, "okuyucu1")).FullName;
+        cert = AddCertificate("imza", "CN=Ayse Yilmaz, SERIALNUMBER=12345678901, C=TR");
         Environment.SetEnvironmentVariable("SMARTCARD_DIR", cardDir);
         client = factory.CreateClient();
+    }
+
+    X509Certificate2 AddCertificate(string name, string subject)
+    {
+        using var rsa = RSA.Create(2048);
+        var request = new CertificateRequest(subject, rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var created = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
+        File.WriteAllText(Path.Combine(reader, name + ".crt"), created.ExportCertificatePem());
+        File.WriteAllText(Path.Combine(reader, name + ".key"), rsa.ExportEncryptedPkcs8PrivateKeyPem(Pin,
+            new PbeParameters(PbeEncryptionAlgorithm.Aes256Cbc, HashAlgorithmName.SHA256, 2048)));
+        return created;
     }
 
     public void Dispose() => factory.Dispose();
@@ -51,27 +58,40 @@ public class EsignApiTests : IDisposable
         return await response.Content.ReadFromJsonAsync<SignResponseDto>();
     }
 
-    // The CMS carries the content, and every signer is the card's certificate with a valid signature.
+    // The CMS carries the content, and every signer's certificate with a valid signature.
     List<SignerInformation> AssertSigned(byte[] cms, byte[] content, int signers)
     {
         var signed = new CmsSignedData(cms);
-        var bcCert = new Org.BouncyCastle.X509.X509Certificate(cert.RawData);
         var stored = new MemoryStream();
         signed.SignedContent.Write(stored);
         Assert.Equal(content, stored.ToArray());
         var signerInfos = signed.GetSignerInfos().GetSigners().ToList();
         Assert.Equal(signers, signerInfos.Count);
-        Assert.All(signerInfos, s => Assert.True(s.Verify(bcCert)));
+        Assert.All(signerInfos, s => Assert.True(s.Verify(signed.GetCertificates().EnumerateMatches(s.SignerID).Single())));
         return signerInfos;
     }
 
     [Fact]
     public async Task ListsCardCertificates()
     {
-        var response = await client.GetFromJsonAsync<CertificateResponse>("api/Esign/GetCardTerminals");
-        var info = Assert.Single(response.Certificates);
-        Assert.Equal(cert.Subject, info.Id);
-        Assert.Equal("12345678901", info.TcKimlikNo);
+        // On a machine east of UTC, so dates given in local time would be off by three hours.
+        var timeZone = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "Europe/Istanbul");
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            var response = await client.GetFromJsonAsync<CertificateResponse>("api/Esign/GetCardTerminals");
+            var info = Assert.Single(response.Certificates);
+            Assert.Equal(cert.Subject, info.Id);
+            Assert.Equal("12345678901", info.TcKimlikNo);
+            Assert.Equal(new DateTimeOffset(cert.NotBefore), DateTimeOffset.Parse(info.StartDate));
+            Assert.Equal(new DateTimeOffset(cert.NotAfter), DateTimeOffset.Parse(info.ExpiredDate));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", timeZone);
+            TimeZoneInfo.ClearCachedData();
+        }
     }
 
     [Fact]
@@ -86,7 +106,9 @@ public class EsignApiTests : IDisposable
             AssertSigned(response.SignFiles[i].Content, request.SignFiles[i].Content, 1);
         }
 
+        // The parallel signer is another certificate, which the CMS must now carry too.
         var again = Request("birinci belge");
+        again.CertId = AddCertificate("ikinci", "CN=Mehmet Kaya, SERIALNUMBER=10987654321, C=TR").Subject;
         again.SignFiles[0].Cades = response.SignFiles[0].Content;
         AssertSigned((await Sign(again)).SignFiles[0].Content, again.SignFiles[0].Content, 2);
     }

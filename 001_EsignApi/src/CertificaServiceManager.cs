@@ -69,8 +69,8 @@ public class CertificaServiceManager : IDisposable
                     Label = cert.Subject,
                     SubjectDN = cert.Subject,
                     IssuerDN = cert.Issuer,
-                    StartDate = cert.NotBefore.ToString("yyyy-MM-ddTHH:mm:ss.fffffffZ"),
-                    ExpiredDate = cert.NotAfter.ToString("yyyy-MM-ddTHH:mm:ss.fffffffZ"),
+                    StartDate = cert.NotBefore.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffffffZ"),
+                    ExpiredDate = cert.NotAfter.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffffffZ"),
                     SerialNumber = serial,
                     TcKimlikNo = cert.Subject.Split(',', StringSplitOptions.None)
                                               .FirstOrDefault(a => a.Trim().StartsWith("SERIALNUMBER="))
@@ -124,9 +124,10 @@ public class CertificaServiceManager : IDisposable
         if (terminals == null || terminals.Length == 0) throw new Exception(ResponseCodes.GetCardTerminalsExceptionError);
 
         // Each terminal overwrites mSc, so with several readers only the session on the last
-        // terminal stays open and earlier ones are dropped without being closed.
+        // terminal stays open; the one before it is closed first.
         foreach (var t in terminals)
         {
+            mSc?.closeSession();
             Pair<long, CardType> slotInfo = SmartOp.getSlotAndCardType(t);
             mSc = new P11SmartCard(slotInfo.getmObj2());
             mSc.openSession(slotInfo.getmObj1());
@@ -192,8 +193,8 @@ public class CertificaServiceManager : IDisposable
                     Label = cert.Subject,
                     SubjectDN = cert.Subject,
                     IssuerDN = cert.Issuer,
-                    StartDate = cert.NotBefore.ToString("yyyy-MM-ddTHH:mm:ss.fffffffZ"),
-                    ExpiredDate = cert.NotAfter.ToString("yyyy-MM-ddTHH:mm:ss.fffffffZ"),
+                    StartDate = cert.NotBefore.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffffffZ"),
+                    ExpiredDate = cert.NotAfter.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffffffZ"),
                     SerialNumber = serial,
                     Cert = ecert
                 });
@@ -242,6 +243,8 @@ public class CertificaServiceManager : IDisposable
                 foreach (var signer1 in signedData.getSignerList())
                 {
                     existingSigned.getSignedData().addSignerInfo(signer1.getSignerInfo());
+                    CMSSignatureUtil.addCerIfNotExist(existingSigned.getSignedData(), signer1.getSignerCertificate());
+                    CMSSignatureUtil.addDigestAlgIfNotExist(existingSigned.getSignedData(), signer1.getSignerInfo().getDigestAlgorithm());
                 }
                 // Content is copied in only when the existing structure carries none, so attached
                 // content already present is never replaced.
@@ -267,8 +270,11 @@ public class CertificaServiceManager : IDisposable
             signResp.Error = ex.Message;
             SmartCardManager.getInstance().logout();
         }
-        // Runs after both success and error, so every sign request leaves the card closed.
-        CleanupSmartCardSession();
+        finally
+        {
+            // Runs after success, error and an early return, so every sign request leaves the card closed.
+            CleanupSmartCardSession();
+        }
         return signResp;
     }
 
@@ -287,7 +293,8 @@ public class CertificaServiceManager : IDisposable
                 var validationPolicyPath = Path.Combine(AppContext.BaseDirectory, "validation_policy_tests_zd.xml");
                 // Only a missing file is wrapped; other read or parse errors propagate unchanged
                 // and leave the cache empty for a retry.
-                validationPolicy = PolicyReader.readValidationPolicy(new FileStream(validationPolicyPath, FileMode.Open));
+                using (var policyStream = new FileStream(validationPolicyPath, FileMode.Open))
+                    validationPolicy = PolicyReader.readValidationPolicy(policyStream);
             }
             catch (FileNotFoundException ex)
             {

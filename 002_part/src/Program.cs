@@ -70,12 +70,14 @@ class Program
         catch (Exception ex)
         {
             Log.Fatal(ex, "Dosya indirilemedi: {Url}", url);
-            return;
+            goto restartService;
         }
 
         // 2. RAR çıkarma
         try
         {
+            // Önceki yarım kalmış çalışmadan kalan dosyalar kopyalanmasın
+            if (Directory.Exists(extractPath)) Directory.Delete(extractPath, true);
             Directory.CreateDirectory(extractPath);
 
             using (var archive = RarArchive.Open(downloadPath))
@@ -98,7 +100,7 @@ class Program
         catch (Exception ex)
         {
             Log.Fatal(ex, "RAR dosyası çıkarılamadı.");
-            return;
+            goto restartService;
         }
 
         // 3. RAR silme
@@ -166,11 +168,12 @@ class Program
         catch (Exception ex)
         {
             Log.Fatal(ex, "Dosyalar kopyalanamadı.");
-            return;
+            goto restartService;
         }
     
-        // Servis başlatma
+        // Servis başlatma (hata olsa da)
         // 5. Servisi tekrar başlat
+        restartService:
         try
         {
             if (OperatingSystem.IsWindows() && originalStatus.HasValue && originalStatus != ServiceControllerStatus.Stopped)

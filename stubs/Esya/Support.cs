@@ -57,9 +57,6 @@ namespace tr.gov.tubitak.uekae.esya.api.certificate.validation.policy
 
     public static class PolicyReader
     {
-        public static ValidationPolicy readValidationPolicy(Stream stream)
-        {
-            using (stream) return new ValidationPolicy(XDocument.Load(stream));
-        }
+        public static ValidationPolicy readValidationPolicy(Stream stream) => new(XDocument.Load(stream));
     }
 }
