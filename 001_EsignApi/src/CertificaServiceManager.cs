@@ -1,5 +1,6 @@
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography.X509Certificates;
+using Com.Objsys.Asn1.Runtime;
 using EsignApi.Dto;
 using tr.gov.tubitak.uekae.esya.api.asn.cms;
 using tr.gov.tubitak.uekae.esya.api.asn.x509;
@@ -72,9 +73,9 @@ public class CertificaServiceManager : IDisposable
                     StartDate = cert.NotBefore.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffffffZ"),
                     ExpiredDate = cert.NotAfter.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffffffZ"),
                     SerialNumber = serial,
-                    TcKimlikNo = cert.Subject.Split(',', StringSplitOptions.None)
+                    TcKimlikNo = cert.Subject.Split(',')
                                               .FirstOrDefault(a => a.Trim().StartsWith("SERIALNUMBER="))
-                                              ?.Split('=', StringSplitOptions.None)[1]
+                                              ?.Split('=')[1]
                 });
             }
 
@@ -240,11 +241,11 @@ public class CertificaServiceManager : IDisposable
             if (existingSignedBytes != null && existingSignedBytes.Length > 0)
             {
                 var existingSigned = new BaseSignedData(existingSignedBytes);
-                foreach (var signer1 in signedData.getSignerList())
+                foreach (var addedSigner in signedData.getSignerList())
                 {
-                    existingSigned.getSignedData().addSignerInfo(signer1.getSignerInfo());
-                    CMSSignatureUtil.addCerIfNotExist(existingSigned.getSignedData(), signer1.getSignerCertificate());
-                    CMSSignatureUtil.addDigestAlgIfNotExist(existingSigned.getSignedData(), signer1.getSignerInfo().getDigestAlgorithm());
+                    existingSigned.getSignedData().addSignerInfo(addedSigner.getSignerInfo());
+                    CMSSignatureUtil.addCerIfNotExist(existingSigned.getSignedData(), addedSigner.getSignerCertificate());
+                    CMSSignatureUtil.addDigestAlgIfNotExist(existingSigned.getSignedData(), addedSigner.getSignerInfo().getDigestAlgorithm());
                 }
                 // Content is copied in only when the existing structure carries none, so attached
                 // content already present is never replaced.
@@ -313,10 +314,7 @@ public class CertificaServiceManager : IDisposable
         try
         {
             BaseSignedData cmsImza = new BaseSignedData(veri);
-            bool imzalisiMi = cmsImza.getSignerList() != null && cmsImza.getSignerList().Count > 0;
-
-
-            return imzalisiMi;
+            return cmsImza.getSignerList() != null && cmsImza.getSignerList().Count > 0;
         }
         catch
         {
@@ -335,8 +333,7 @@ public class CertificaServiceManager : IDisposable
         for (int i = 1; i < imzali.Length; i++)
         {
             BaseSignedData cmsImza = imzali[i];
-            var imzaci1 = cmsImza.getSignerList();
-            foreach (var imzaci in imzaci1)
+            foreach (var imzaci in cmsImza.getSignerList())
             {
                 var imzaBilgisi = imzaci.getSignerInfo();
                 if (imzaDogru(imzaBilgisi, icerik))
@@ -349,8 +346,8 @@ public class CertificaServiceManager : IDisposable
                 }
                 else
                 {
-                    throw new CMSSignatureException(string.Format(
-                        "Daha önceden imzalanmış bilgi üzerinde oynanmış, yeni imzalamaya uygun değil"));
+                    throw new CMSSignatureException(
+                        "Daha önceden imzalanmış bilgi üzerinde oynanmış, yeni imzalamaya uygun değil");
                 }
             }
         }
@@ -368,15 +365,15 @@ public class CertificaServiceManager : IDisposable
 
         // Assumes the signer has a message-digest attribute; without one this index throws.
         EAttribute existingMessageDgst = attributes[0];
-        Com.Objsys.Asn1.Runtime.Asn1OctetString messageDigestOctet = new Com.Objsys.Asn1.Runtime.Asn1OctetString();
+        Asn1OctetString messageDigestOctet = new Asn1OctetString();
         try
         {
-            Com.Objsys.Asn1.Runtime.Asn1DerDecodeBuffer buffer = new Com.Objsys.Asn1.Runtime.Asn1DerDecodeBuffer(existingMessageDgst.getValue(0));
+            Asn1DerDecodeBuffer buffer = new Asn1DerDecodeBuffer(existingMessageDgst.getValue(0));
             messageDigestOctet.Decode(buffer);
         }
         catch (Exception ex)
         {
-            throw new CMSSignatureException(string.Format("Message Digest Attribute decode edilemedi"), ex);
+            throw new CMSSignatureException("Message Digest Attribute decode edilemedi", ex);
         }
 
         DigestAlg alg = DigestAlg.fromOID(imzaBilgisi.getDigestAlgorithm().getAlgorithm().mValue);
@@ -387,11 +384,11 @@ public class CertificaServiceManager : IDisposable
         }
         catch (CryptoException ex)
         {
-            throw new CMSSignatureException(string.Format("Message digest hesaplanırken hata oluştu"), ex);
+            throw new CMSSignatureException("Message digest hesaplanırken hata oluştu", ex);
         }
         catch (IOException ex)
         {
-            throw new CMSSignatureException(string.Format("Icerik okunamadı"), ex);
+            throw new CMSSignatureException("Icerik okunamadı", ex);
         }
     }
 
