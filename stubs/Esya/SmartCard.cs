@@ -78,7 +78,6 @@ namespace tr.gov.tubitak.uekae.esya.api.cmssignature.example.util
     public class SmartCardManager
     {
         private static readonly SmartCardManager instance = new();
-        private BaseSigner signer;
 
         public static SmartCardManager getInstance() => instance;
 
@@ -89,9 +88,10 @@ namespace tr.gov.tubitak.uekae.esya.api.cmssignature.example.util
                 .First(f => SmartOp.readCertificate(f).SequenceEqual(cert.Cert.GetEncoded()));
             using var keyFile = File.OpenText(Path.ChangeExtension(certFile, ".key"));
             var encryptedKey = new PemReader(keyFile).ReadPemObject().Content;
-            return signer = new BaseSigner(PrivateKeyFactory.DecryptKey(pin.ToCharArray(), encryptedKey));
+            return new BaseSigner(PrivateKeyFactory.DecryptKey(pin.ToCharArray(), encryptedKey));
         }
 
-        public void logout() => signer = null;
+        // The unlocked key lives only in the returned signer, so there is no login to end.
+        public void logout() { }
     }
 }
